@@ -69,7 +69,7 @@ public sealed class MainWindow : Window
         _offline.Visibility = Visibility.Collapsed;
         // The welcome view is created once and afterwards only shown or hidden.
         if (_welcome == null) {
-            _welcome = new WelcomeView(this, onIdEntered: OnIdEntered, onSettings: OpenSettings);
+            _welcome = new WelcomeView(this, onIdEntered: OnIdEntered, openSettings: OpenSettings);
             _root.Children.Add(_welcome);
         }
         _welcome.Visibility = Visibility.Visible;

@@ -203,7 +203,7 @@ public sealed class PrinterService
     /// <summary>
     /// For example, "ESC/POS COM3（ドライバなし）", or "未選択" when nothing is set.
     /// </summary>
-    static string Describe(PrinterTarget? t) => t == null ? "未選択" : t.Name + "（" + t.KindLabel + "）";
+    internal static string Describe(PrinterTarget? t) => t == null ? "未選択" : t.Name + "（" + t.KindLabel + "）";
 
     void Send(Bitmap image, PrinterTarget? target)
     {
