@@ -53,7 +53,7 @@ public class PrinterJobTests
         var logged = File.Exists(Log.FilePath) ? File.ReadAllText(Log.FilePath).Length : 0;
 
         PrinterService.Shared.Enqueue(server.Url);
-        TestSetup.WaitFor(() => File.ReadAllText(Log.FilePath)[logged..].Contains("再試行します"), "the first try to fail");
+        TestSetup.WaitFor(() => File.Exists(Log.FilePath) && File.ReadAllText(Log.FilePath)[logged..].Contains("再試行します"), "the first try to fail");
         using var printer = new FakePrinter();
         AssertTicket(printer.NextJob(), 72);
     }

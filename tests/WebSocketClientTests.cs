@@ -69,7 +69,8 @@ public class WebSocketClientTests
         Assert.Equal(Ilist.AppVersion, auth.GetProperty("version").GetString());
 
         await ws.SendAsync(Encoding.UTF8.GetBytes("""{"type":"auth","status":"granted"}"""), WebSocketMessageType.Text, true, CancellationToken.None);
-        TestSetup.WaitFor(() => File.ReadAllText(Path.Combine(AppSettings.Dir, "settings.json")).Contains("\"ServerAuthStatus\": \"granted\""), "the answer to be saved");
+        var file = Path.Combine(AppSettings.Dir, "settings.json");
+        TestSetup.WaitFor(() => File.Exists(file) && File.ReadAllText(file).Contains("\"ServerAuthStatus\": \"granted\""), "the answer to be saved");
         Assert.Equal("granted", s.ServerAuthStatus);
 
         // The service drops the connection: the client comes back after its pause and asks again.
