@@ -65,7 +65,7 @@ public sealed class SoundPlayer
         var done = new TaskCompletionSource();
         var player = _player = new MediaPlayer();
         player.MediaEnded += (_, _) => done.TrySetResult();
-        player.MediaFailed += (_, e) => done.TrySetException(e.ErrorException);
+        player.MediaFailed += (_, e) => done.TrySetException(e.ErrorException ?? new IOException("再生できません"));
         player.Open(new Uri(file));
         player.Play();
         return done.Task;
