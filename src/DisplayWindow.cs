@@ -62,7 +62,8 @@ public sealed class DisplayWindow : Window
                 _ready = true;
                 Load();
             }
-            catch (Exception e) { Log.Write("2 画面目を出せない: " + e.Message); }
+            // Closed, so MainWindow's next UpdateDisplayWindow creates a new one and tries again.
+            catch (Exception e) { Log.Write("2 画面目を出せない: " + e.Message); Close(); }
         };
     }
 

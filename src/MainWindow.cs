@@ -77,8 +77,8 @@ public sealed class MainWindow : Window
 
     private async void ShowReception(AppSettings s) {
         if (_welcome != null) _welcome.Visibility = Visibility.Collapsed;
-        // The WebView2 is created and initialized once. Later calls only navigate, and _offline
-        // goes in after it so it covers it.
+        // The WebView2 is created and initialized once, or again after a failed try. Later calls
+        // only navigate, and _offline goes in after it so it covers it.
         if (_web == null) {
             _web = new WebView2();
             _root.Children.Add(_web);
@@ -92,6 +92,8 @@ public sealed class MainWindow : Window
             catch (WebView2RuntimeNotFoundException) { NeedWebView2Runtime(); return; }
             catch (Exception e) {
                 Log.Write("WebView2 が使えない: " + e);
+                // Removed so the next ShowReception creates and initializes a new one.
+                _root.Children.Remove(_web); _root.Children.Remove(_offline); _web.Dispose(); _web = null;
                 MessageBox.Show(this, "画面を表示できませんでした。\n" + e.Message, "iList", MessageBoxButton.OK, MessageBoxImage.Error);
                 return;
             }

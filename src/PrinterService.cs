@@ -73,8 +73,9 @@ public sealed class PrinterService
             {
                 var s = AppSettings.Current;
                 // In auto mode with no cached printer, search now, which also saves the cache and
-                // sets Status, so the first ticket does not wait for the search. Resolve can still
-                // scan the LAN in EscPosLan mode when no IP is set.
+                // sets Status, so the first ticket does not wait for the search. Otherwise Resolve
+                // gives the cached printer in auto mode, and can still scan the LAN in EscPosLan
+                // mode when no IP is set.
                 if (s.PrinterMode == PrinterMode.Auto && s.CachedPrinter == "")
                     FindPrinter();
                 else
@@ -188,9 +189,10 @@ public sealed class PrinterService
         }
     }
 
-    /// 設定で選んであるプリンターを取り出す。
+    /// 設定で選んであるプリンターを取り出す。自動のときは以前に見つけたプリンター。
     static PrinterTarget? Resolve(AppSettings s) => s.PrinterMode switch
     {
+        PrinterMode.Auto => PrinterTarget.Parse(s.CachedPrinter),
         PrinterMode.Windows => s.WindowsPrinterName != ""
             ? new PrinterTarget(PrinterKind.Windows, s.WindowsPrinterName) : null,
         PrinterMode.EscPosLan => s.PrinterIp.Trim() != ""

@@ -15,14 +15,14 @@ public static class WebViews
 {
     /// <summary>
     /// Created lazily on first access and then reused, so every WebView2 shares one environment and
-    /// one user data folder under AppSettings.Dir.
+    /// one user data folder under AppSettings.Dir. A failed creation is tried again on next access.
     /// </summary>
     private static Task<CoreWebView2Environment>? _env;
     /// <summary>
     /// The autoplay flag lets call sounds play without a touch on the page first.
     /// </summary>
     public static Task<CoreWebView2Environment> Environment =>
-        _env ?? (_env = CoreWebView2Environment.CreateAsync(null,
+        _env is { IsFaulted: false } ? _env : (_env = CoreWebView2Environment.CreateAsync(null,
             Path.Combine(AppSettings.Dir, "WebView2"),
             new CoreWebView2EnvironmentOptions("--autoplay-policy=no-user-gesture-required")));
 
