@@ -16,7 +16,7 @@ public sealed class AppSettings
 
     // 初期値を持たせる → 新規端末では自動で書き込まれ、手編集した端末では保持される。
     public string IlistIdPreference { get; set; } = "";
-    public String UseType { get; set; } = "N";
+    public string UseType { get; set; } = "N";
     public PrinterMode PrinterMode { get; set; }
 
     /// <summary>Windows プリンタ名。空 = 既定のプリンタ。</summary>

@@ -13,7 +13,7 @@ public sealed class DemoWindow : Window
     public DemoWindow(Uri url)
     {
         Title = "iList デモ";
-        Icon = Ui.Image($"ilist.ico");
+        Icon = Ui.Image("ilist.ico");
         // 一番下に黒い帯が出ないよう、ルートを Grid にして先頭に 1 段入れる。
         FontFamily = Ui.Font;
         WindowStyle = WindowStyle.None;

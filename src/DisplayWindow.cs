@@ -26,7 +26,7 @@ public sealed class DisplayWindow : Window
     {
         ScreenName = screen.DeviceName;
         Title = "iList 呼び出し表示";
-        Icon = Ui.Image($"ilist.ico");
+        Icon = Ui.Image("ilist.ico");
         WindowStyle = WindowStyle.None;
         ResizeMode = ResizeMode.NoResize;
         ShowInTaskbar = false;
