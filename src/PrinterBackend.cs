@@ -1,7 +1,3 @@
-using System.Drawing.Printing;
-using System.Net.Sockets;
-using System.IO.Ports;
-
 namespace WelbeRix;
 
 /// <summary>
